@@ -783,8 +783,8 @@ namespace SelriRex
             }
             catch (Exception)
             {
-                string message = "ERRO ao enviar arquivo " + Path.GetFileName(lastFileUri) + " enviado para " + Inicio.globalMfeImpressora;
-                logger.Write(message);
+                string mensagemErro = "ERRO ao enviar arquivo " + Path.GetFileName(lastFileUri) + " enviado para " + Inicio.globalMfeImpressora;
+                logger.Write(mensagemErro);
                 return true;
             }
             finally

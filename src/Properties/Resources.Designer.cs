@@ -1,0 +1,33 @@
+namespace SelriRex.Properties
+{
+    using System.Drawing;
+    using System.Resources;
+
+    /// <summary>
+    /// Strongly typed access to Properties/Resources.resx.
+    /// </summary>
+    internal class Resources
+    {
+        private static ResourceManager resourceMan;
+
+        internal static ResourceManager ResourceManager
+        {
+            get
+            {
+                if (resourceMan == null)
+                {
+                    resourceMan = new ResourceManager("SelriRex.Properties.Resources", typeof(Resources).Assembly);
+                }
+                return resourceMan;
+            }
+        }
+
+        internal static Bitmap ImpTiq_2
+        {
+            get
+            {
+                return (Bitmap)ResourceManager.GetObject("ImpTiq_2");
+            }
+        }
+    }
+}

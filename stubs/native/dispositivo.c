@@ -133,7 +133,8 @@ static const char *valor_tag(const char *xml, const char *tag, char *destino, si
 static void gerar_chave(const char *xml, long numero, char *chave)
 {
     char cnpj[32], digitos[15] = "00000000000000";
-    valor_tag(xml, "CNPJ", cnpj, sizeof cnpj);
+    const char *emitente = strstr(xml, "<emit>");
+    valor_tag(emitente ? emitente : xml, "CNPJ", cnpj, sizeof cnpj);
     size_t k = 0;
     for (const char *p = cnpj; *p && k < 14; p++)
         if (isdigit((unsigned char)*p)) digitos[k++] = *p;

@@ -17,16 +17,14 @@ namespace SelriRex
  
         /// <summary>
         /// Adds a fixed first entry before the installed printers, so the list always holds one
-        /// more item than InstalledPrinters.
+        /// more item than InstalledPrinters; the flag is set once the last printer is added.
         /// </summary>
         public void GetImpressoras() {
             impressoras.Add("Compartilhamento de arquivos");
             foreach (String printer in PrinterSettings.InstalledPrinters)
             {
                 impressoras.Add(printer);
-                // The extra first entry means this count only equals InstalledPrinters.Count on
-                // the second-to-last printer, and never when exactly one printer is installed.
-                if (impressoras.Count == PrinterSettings.InstalledPrinters.Count)
+                if (impressoras.Count == PrinterSettings.InstalledPrinters.Count + 1)
                 {
                     impressorasLoaded = true;
                 }

@@ -17,10 +17,11 @@ namespace SelriRex
         /// </summary>
         public string geraNumSessao()
         {
-            string location = Assembly.GetExecutingAssembly().Location;
-            string location2 = System.IO.Path.GetDirectoryName(location);
+            string location = Assembly.GetEntryAssembly().Location;
+            // The session log Log writes, Logs\yyyyMMdd\SelriRex-MFE.log beside the executable.
+            string location2 = System.IO.Path.GetDirectoryName(location) + "\\Logs\\" + DateTime.Now.ToString("yyyyMMdd", System.Globalization.CultureInfo.GetCultureInfo("en-US"));
             // FileInfo.Length throws if the log file does not exist, so this method expects the
-            // file to be present next to the assembly.
+            // file to be present, as Log creates it with the first session line.
             System.IO.FileInfo fi1 = new System.IO.FileInfo(location2 + "\\SelriRex-MFE.log");
             if (fi1.Length > 0)
             {

@@ -242,7 +242,7 @@ namespace SelriRex
             if (globalMfeEnabled)
             {
                 Mfe mfe = new Mfe();
-                mfe._ConsultarNumeroSessao(mfeConsultaSessaoCampo.Text, mfeCodigoAtivacao.Text);
+                mfe._ConsultarNumeroSessao(mfeCodigoAtivacao.Text, mfeConsultaSessaoCampo.Text);
             }
         }
 
@@ -269,6 +269,7 @@ namespace SelriRex
             if (globalMfeEnabled)
             {
                 mfeFiles.StartStopIntervalControl(mfeInicializar);
+                mfeTimer.StartStopIntervalControl(mfeInicializar);
                 vfpeTimer.StartStopIntervalControl();
             }
         }

@@ -246,8 +246,9 @@ namespace SelriRex {
 			logger.WriteSession("000000", "START", methodName);
 			logPathFile = EXE + ".log";
 			// The watcher is pointed at the dated folder of the day the form loaded. It is not
-			// moved when the date changes.
-			logWatcher.Path = PATH_LOGS + "\\" + data;
+			// moved when the date changes. The platform's separators, since a watcher given backslashes
+			// raises no event under Mono.
+			logWatcher.Path = (PATH_LOGS + "\\" + data).Replace('\\', Path.DirectorySeparatorChar);
 			logWatcher.Filter = logPathFile;
 			aux.GetImpressoras();
 			aux.GetPorts();
@@ -512,6 +513,7 @@ namespace SelriRex {
 			disableCamposMFE(globalMfeEnabled);
 			if (globalMfeEnabled) {
 				mfeFiles.StartStopIntervalControl(mfeInicializar);
+				mfeTimer.StartStopIntervalControl(mfeInicializar);
 				vfpeTimer.StartStopIntervalControl();
 				vfpeTimer.StartIntervalIntegrador(mfeIntegradorIniciar);
 			}
@@ -628,6 +630,9 @@ namespace SelriRex {
 
 		private void Form1_Resize(object sender, EventArgs e) {
 			if (WindowState == FormWindowState.Minimized) {
+				Hide();
+				notifyIcon.Visible = true;
+				notifyIcon.ShowBalloonTip(1000);
 			}
 		}
 
@@ -645,9 +650,9 @@ namespace SelriRex {
 		}
 
 		private void ClearLogClick(object sender, EventArgs e) {
-			// This empties the file named by logPathFile in the executable folder, and clears the
-			// list box.
-			File.WriteAllText(PATH_EXE + "\\" + logPathFile, string.Empty);
+			// This empties today's log file, the one the list box shows, and clears the list box.
+			string data = DateTime.Now.ToString("yyyyMMdd", CultureInfo.GetCultureInfo("en-US"));
+			File.WriteAllText(PATH_LOGS + "\\" + data + "\\" + logPathFile, string.Empty);
 			logBox.Items.Clear();
 		}
 

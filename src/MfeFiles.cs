@@ -60,7 +60,7 @@ namespace SelriRex
             string diretorio = caminhoDestino + "\\" + data + "\\" + Inicio.globalMfeContribLogin;
             // FileSystemWatcher throws if the directory does not exist yet, which leaves the
             // caller's catch to show the communication message.
-            var watcher = new FileSystemWatcher(diretorio, "*.calveto");
+            var watcher = new FileSystemWatcher(diretorio.Replace('\\', Path.DirectorySeparatorChar), "*.calveto");
             watcher.EnableRaisingEvents = true;
             watcher.Changed += new FileSystemEventHandler(OnChanged);
             watcher.Created += new FileSystemEventHandler(OnChanged);

@@ -206,7 +206,7 @@ namespace SelriRex
                                 string ident = identRowIdExplode[1];
                                 string identStatus = identRowIdExplode[2];
 
-                                string ConteudoLog = ident + "-" + strXmlTratado + "|" + identStatus;
+                                string ConteudoLog = ident + "-" + identStatus + "|" + strXmlTratado;
 
                                 mfeXml.SalvaEntradaVfpe(ConteudoLog, true);
 

@@ -28,7 +28,7 @@ namespace SelriRex.Tests
 
         public static string Raiz()
         {
-            string pasta = AppDomain.CurrentDomain.BaseDirectory;
+            string pasta = Path.GetDirectoryName(typeof(Ambiente).Assembly.Location);
             while (!File.Exists(Path.Combine(pasta, "stubs", "backoffice.py"))) pasta = Path.GetDirectoryName(pasta);
             return pasta;
         }

@@ -277,8 +277,10 @@ const char *EnviarDadosVenda(const char *sessao, const char *codigo, const char 
     free(contador);
     gerar_chave(venda ? venda : "", numero, chave);
     char *cfe = emitir(venda ? venda : "", "<CFe", chave);
-    if (!cfe || !strstr(cfe, "</CFe>"))
+    if (!cfe || !strstr(cfe, "</CFe>")) {
+        free(cfe);
         return responder(sessao, "EnviarDadosVenda", "%s|06010|1999|Erro de validacao do conteudo do CF-e||", sessao);
+    }
     snprintf(texto, sizeof texto, "%ld", numero);
     gravar("contador", texto, "w");
     gravar("ultima_chave", chave, "w");

@@ -42,8 +42,7 @@ namespace SelriRex.Tests
             livre.Stop();
             servidor = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Raiz(), "stubs", "backoffice.py") + "\" --port " + porta + " --dir \"" + BackOffice + "\"")
             {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
+                UseShellExecute = false
             });
             string url = "http://127.0.0.1:" + porta;
             Esperar(() => { try { new WebClient().DownloadString(url + "/cfe/aplcfe.php?login=x"); return true; } catch (WebException) { return false; } }, 10);
@@ -61,9 +60,9 @@ namespace SelriRex.Tests
             return condicao();
         }
 
-        public static string Venda(string cnpj = "11222333000181") =>
+        public static string Venda() =>
             "<CFe><infCFe versaoDadosEnt=\"0.08\"><ide><CNPJ>16716114000172</CNPJ><signAC>SGR</signAC><numeroCaixa>001</numeroCaixa></ide>" +
-            "<emit><CNPJ>" + cnpj + "</CNPJ><IE>111111111111</IE></emit><dest/><det nItem=\"1\"><prod><cProd>1</cProd><xProd>ETIQUETA</xProd>" +
+            "<emit><CNPJ>11222333000181</CNPJ><IE>111111111111</IE></emit><dest/><det nItem=\"1\"><prod><cProd>1</cProd><xProd>ETIQUETA</xProd>" +
             "<qCom>1.0000</qCom><vUnCom>10.00</vUnCom><vProd>10.00</vProd></prod></det><total><vCFe>10.00</vCFe></total>" +
             "<pgto><MP><cMP>01</cMP><vMP>10.00</vMP></MP></pgto></infCFe></CFe>";
 

@@ -10,9 +10,11 @@ saida="$raiz/src/bin/Debug/net48"
 
 dotnet build "$raiz/src/SelriRex.csproj" -nologo -v q
 for lib in mfe BemaSAT64 winspool.Drv; do
+  [ "$saida/lib$lib.so" -nt "$raiz/stubs/native/dispositivo.c" ] ||
   gcc -O2 -Wall -Wno-format-truncation -shared -fPIC -o "$saida/lib$lib.so" "$raiz/stubs/native/dispositivo.c"
 done
 mkdir -p "$saida/Integrador"
+[ "$saida/Integrador/Integrador" -nt "$raiz/stubs/native/integrador.c" ] ||
 gcc -O2 -Wall -Wno-format-truncation -o "$saida/Integrador/Integrador" "$raiz/stubs/native/integrador.c"
 mkdir -p "$saida/Integrador/Input" "$saida/Integrador/Output"
 

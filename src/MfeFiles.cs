@@ -34,10 +34,11 @@ namespace SelriRex
         private static Log logger = new Log();
         private static Mfe mfeClient = new Mfe();
         private static MfeXml mfeXml = new MfeXml();
+        private static FileSystemWatcher watcher = null;
 
         /// <summary>
-        /// File.Move runs on a pool thread; callers do not await the task, so a failed move is
-        /// never seen by them or by their catch blocks.
+        /// File.Move runs on a pool thread; callers wait for the task, so a failed move reaches
+        /// their catch blocks.
         /// </summary>
         public static Task MoveAsync(string sourceFileName, string destFileName)
         {
@@ -48,8 +49,8 @@ namespace SelriRex
         }
 
         /// <summary>
-        /// The watched folder is fixed when this runs, from today's date and the login, so files
-        /// staged under a later date are not seen until Run is called again.
+        /// The watched folder is fixed when this runs, from today's date and the login; the timer
+        /// calls Run again when files start going to another folder.
         /// </summary>
         private static void Run()
         {
@@ -58,9 +59,11 @@ namespace SelriRex
             string data = DateTime.Now.ToString("yyyyMMdd", CultureInfo.GetCultureInfo("en-US"));
             string caminhoDestino = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + @"\MFE\aplfiles";
             string diretorio = caminhoDestino + "\\" + data + "\\" + Inicio.globalMfeContribLogin;
-            // FileSystemWatcher throws if the directory does not exist yet, which leaves the
-            // caller's catch to show the communication message.
-            var watcher = new FileSystemWatcher(diretorio.Replace('\\', Path.DirectorySeparatorChar), "*.calveto");
+            // FileSystemWatcher throws if the directory does not exist, so it is created first, and
+            // the watcher of an earlier Run is let go so each file is handled once.
+            Directory.CreateDirectory(diretorio);
+            if (watcher != null) watcher.Dispose();
+            watcher = new FileSystemWatcher(diretorio.Replace('\\', Path.DirectorySeparatorChar), "*.calveto");
             watcher.EnableRaisingEvents = true;
             watcher.Changed += new FileSystemEventHandler(OnChanged);
             watcher.Created += new FileSystemEventHandler(OnChanged);
@@ -198,14 +201,14 @@ namespace SelriRex
 
                                         // Code 06099 moves the file back to the read folder so the
                                         // timer picks it up and sends it again. A file with the
-                                        // same name already in the read folder makes the move fail
-                                        // unseen.
+                                        // same name already in the read folder makes the move fail,
+                                        // and the catch below logs it.
                                         if (erroFuncaoCupom == "06099")
                                         {
                                             string linha = "Erro desconhecido ao emitir cupom. Arquivo: " + Path.GetFileName(e.FullPath) + ". Uma nova tentativa será realizada.";
                                             logger.Write(linha, false);
                                             string caminhoDestinoEnvio = Inicio.globalMfeDiretorioLeitura + @"\" + Path.GetFileName(e.FullPath);
-                                            MoveAsync(e.FullPath, caminhoDestinoEnvio);
+                                            MoveAsync(e.FullPath, caminhoDestinoEnvio).Wait();
                                         }
                                         else
                                         {
@@ -239,12 +242,10 @@ namespace SelriRex
         }
 
         /// <summary>
-        /// Run is called on every toggle, stop as well as start, so each click adds another watcher
-        /// on the same folder.
+        /// Run is called on each start, and replaces the watcher of the one before.
         /// </summary>
         public void StartStopIntervalControl(Button button)
         {
-            Run();
             try
             {
                 mfeBtn = button;
@@ -254,6 +255,7 @@ namespace SelriRex
                 }
                 else
                 {
+                    Run();
                     // Polling starts only if the fiscal device answers; otherwise the status is
                     // set to 0 and the user is told.
                     if (mfeClient._ConsultarSATBool())
@@ -473,6 +475,8 @@ namespace SelriRex
                 long unixTimeSeconds = new DateTimeOffset(DateTime.UtcNow).ToUnixTimeSeconds();
                 string data = DateTime.Now.ToString("yyyyMMdd", CultureInfo.GetCultureInfo("en-US"));
                 var caminhoDestino = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + @"\MFE\aplfiles";
+                // After midnight, or with another login, files go to another folder, watched from now on.
+                if (watcher.Path != (caminhoDestino + @"\" + data + @"\" + Inicio.globalMfeContribLogin).Replace('\\', Path.DirectorySeparatorChar)) Run();
                 foreach (string x in fileEntries)
                 {
                     // Only the file name is kept, so files in subfolders are never picked up
@@ -504,17 +508,15 @@ namespace SelriRex
                         {
                             logger.Write("Arquivo " + Path.GetFileName(x) + " enviado para impressão.", false);
                         }
-                        // The move is not awaited, so a tick 5 seconds later can see the same file
-                        // again if the move has not finished.
-                        MoveAsync(source_file, destino_file);
+                        // The move is waited for, so a failed move ends the tick in the catch below.
+                        MoveAsync(source_file, destino_file).Wait();
                     }
                 }
 
             }
             catch (Exception ex)
             {
-                // The exception detail is not logged, only that the tick failed.
-                logger.Write("Erro ao processar arquivos - CF-e", false);
+                logger.Write("Erro ao processar arquivos - CF-e - " + ex.GetBaseException().Message, false);
             }
         }
 

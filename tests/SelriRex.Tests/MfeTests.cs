@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace SelriRex.Tests
@@ -100,6 +101,43 @@ namespace SelriRex.Tests
             int antes = Trabalhos().Length;
             estacao.Enfileirar("cfe", "3-imprimir.txt", "IMPRIMIR@N@VIA WEB E500\n@qr-e500@@");
             Assert.True(Ambiente.Esperar(() => Trabalhos().Any(f => File.ReadAllText(f) == "VIA WEB E500\n"), 30));
+        }
+
+        [Fact]
+        public void MfeIniciadoDeNovoEnviaCadaVendaUmaVez()
+        {
+            // Started again after a stop, as the button does.
+            MfeFiles.mfeIsStarted = false;
+            new MfeFiles().StartStopIntervalControl(null);
+            File.WriteAllText(Path.Combine(estacao.Leitura, "venda-f.calveto"), "F600|" + Ambiente.Venda());
+
+            Assert.True(Ambiente.Esperar(() => File.Exists(estacao.Mfe("aprovadas", "F600-cfe.xml")), 30));
+            Thread.Sleep(4000);
+            Chave("F600");
+        }
+
+        [Fact]
+        public void PastaDoDiaDeOutroLoginEhCriadaEVigiada()
+        {
+            try
+            {
+                // Started with a login whose staging folder does not exist yet.
+                Inicio.globalMfeContribLogin = "caixa8";
+                MfeFiles.mfeIsStarted = false;
+                new MfeFiles().StartStopIntervalControl(null);
+                File.WriteAllText(Path.Combine(estacao.Leitura, "venda-g.calveto"), "G700|" + Ambiente.Venda());
+                Assert.True(Ambiente.Esperar(() => File.Exists(Path.Combine(estacao.Exe, "MFE", "aprovadas", estacao.Hoje, "caixa8", "G700-cfe.xml")), 30));
+
+                // The staging folder changes while running, as it does at midnight.
+                Inicio.globalMfeContribLogin = "caixa9";
+                File.WriteAllText(Path.Combine(estacao.Leitura, "venda-h.calveto"), "H800|" + Ambiente.Venda());
+                Assert.True(Ambiente.Esperar(() => File.Exists(Path.Combine(estacao.Exe, "MFE", "aprovadas", estacao.Hoje, "caixa9", "H800-cfe.xml")), 30));
+                Assert.True(Ambiente.Esperar(() => estacao.LogBackOffice().Contains("statuscfe.php: fk_facture=H800"), 15));
+            }
+            finally
+            {
+                Inicio.globalMfeContribLogin = Estacao.Login;
+            }
         }
 
         [Fact]

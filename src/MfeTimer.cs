@@ -14,7 +14,8 @@ namespace SelriRex
 
     /// <summary>
     /// Polls a web endpoint for one request at a time and runs it. The timer is stopped while a
-    /// request is handled and restarted only after a successful result or a print.
+    /// request is handled and restarted only after a successful result or a print, unless the user
+    /// stopped it meanwhile.
     /// </summary>
     internal class MfeTimer
     {
@@ -31,6 +32,10 @@ namespace SelriRex
         private static Log logger = new Log();
         private static Mfe mfeClient = new Mfe();
         private static MfeXml mfeXml = new MfeXml();
+        /// <summary>
+        /// Held by the tick that is running, so a tick that fires meanwhile does nothing.
+        /// </summary>
+        private static readonly object tickEmCurso = new object();
 
         public void StartStopIntervalControl(Button button)
         {
@@ -119,8 +124,8 @@ namespace SelriRex
 
 
         /// <summary>
-        /// Same print layout as the folder version, but it always rebuilds and restarts the poll
-        /// timer at the end, because the caller stopped it before printing.
+        /// Same print layout as the folder version, but it rebuilds and restarts the poll timer at
+        /// the end, because the caller stopped it before printing, unless the user stopped polling.
         /// </summary>
         public static void Imprimir(bool cancelar, string bloco, string qrcode, string bloco_cancel = "", string qrcode_cancel = "", string barcode1 = "", string barcode2 = "")
         {
@@ -186,7 +191,8 @@ namespace SelriRex
                 RawPrinterHelper.SendBytesToPrinter(Inicio.globalMfeImpressora, buffer2);
                 System.Threading.Thread.Sleep(500);
                 // Restarting here is the only thing that resumes polling after a print; if
-                // printing throws first, polling stays stopped.
+                // printing throws first, or the user stopped it, polling stays stopped.
+                if (!mfeIsStarted) return;
                 mfeTimer = new Timer();
                 mfeTimer.Interval = 2000;
                 mfeTimer.AutoReset = true;
@@ -238,6 +244,7 @@ namespace SelriRex
                 //// Envia bacode + qrcode
                 RawPrinterHelper.SendBytesToPrinter(Inicio.globalMfeImpressora, buffer);
                 System.Threading.Thread.Sleep(500);
+                if (!mfeIsStarted) return;
                 mfeTimer = new Timer();
                 mfeTimer.Interval = 2000;
                 mfeTimer.AutoReset = true;
@@ -253,6 +260,7 @@ namespace SelriRex
         /// </summary>
         public static void OnTimedEventMfe(Object source, ElapsedEventArgs e)
         {
+            if (!System.Threading.Monitor.TryEnter(tickEmCurso)) return;
             try
             {
                 mfeTimerState = true;
@@ -343,10 +351,10 @@ namespace SelriRex
 
                                 bool retornoArquivoCanc = mfeXml.ProcessaRetornoCanc(retorno, campoNumeroFatura, campoNumeroVenda, campoPlacaVeic);
 
-                                // Polling resumes only when the result was processed successfully.
-                                // A false result or an exception leaves the timer stopped until
-                                // the user presses start again.
-                                if (retornoArquivoCanc)
+                                // Polling resumes only when the result was processed successfully
+                                // and the user has not stopped it. A false result or an exception
+                                // leaves the timer stopped until the user presses start again.
+                                if (retornoArquivoCanc && mfeIsStarted)
                                 {
                                     mfeTimer = new Timer();
                                     mfeTimer.Interval = 2000;
@@ -375,7 +383,7 @@ namespace SelriRex
 
                                 // Same rule for sales: a failed result stops polling, so the same
                                 // sale is not sent twice.
-                                if (retornoArquivo)
+                                if (retornoArquivo && mfeIsStarted)
                                 {
                                     mfeTimer = new Timer();
                                     mfeTimer.Interval = 2000;
@@ -394,7 +402,11 @@ namespace SelriRex
             {
                 // Network errors also land here; the timer keeps running if the failure came
                 // before it was stopped.
-                logger.Write("Erro ao se conectar com o URL APLWEB - CF-e [TIMER] " + mfeTimerState, false);
+                logger.Write("Erro ao se conectar com o URL APLWEB - CF-e [TIMER] " + mfeTimerState + " - " + ex.Message, false);
+            }
+            finally
+            {
+                System.Threading.Monitor.Exit(tickEmCurso);
             }
         }
 

@@ -141,6 +141,21 @@ namespace SelriRex.Tests
         }
 
         [Fact]
+        public void MfeTimerParadoDuranteUmaImpressaoSoVoltaAoIniciar()
+        {
+            estacao.Enfileirar("cfe", "4-imprimir.txt", "IMPRIMIR@N@VIA I900\n@qr-i900@@");
+            Assert.True(Ambiente.Esperar(() => Trabalhos().Any(f => File.ReadAllText(f) == "VIA I900\n"), 30));
+            // Stop pressed while the receipt prints.
+            MfeTimer.mfeIsStarted = false;
+            estacao.Enfileirar("cfe", "5-imprimir.txt", "IMPRIMIR@N@VIA I901\n@qr-i901@@");
+            Thread.Sleep(6000);
+            Assert.DoesNotContain(Trabalhos(), f => File.ReadAllText(f) == "VIA I901\n");
+
+            new MfeTimer().StartStopIntervalControl(null);
+            Assert.True(Ambiente.Esperar(() => Trabalhos().Any(f => File.ReadAllText(f).Contains("qr-i901")), 30));
+        }
+
+        [Fact]
         public void PedidoVfpeChegaAoIntegradorERespostaVoltaAoBackOffice()
         {
             estacao.Enfileirar("vfpe", "77.xml",

@@ -26,11 +26,10 @@ namespace SelriRex
             // Fixed culture so the folder name is always eight ASCII digits, for example 20240131,
             // whatever the machine's locale.
             string pasta = DateTime.Now.ToString("yyyyMMdd", CultureInfo.GetCultureInfo("en-US"));
-            // Only the Logs root is created here; the day subfolder is not, so appends fail until
-            // something else creates it.
-            if (!Directory.Exists(PATH_LOGS))
+            // The day subfolder is created here, with the Logs root when that is missing too.
+            if (!Directory.Exists(PATH_LOGS + "\\" + pasta))
             {
-                Directory.CreateDirectory(PATH_LOGS);
+                Directory.CreateDirectory(PATH_LOGS + "\\" + pasta);
             }
 
             directory = PATH_LOGS + "\\" + pasta;

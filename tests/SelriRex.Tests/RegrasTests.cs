@@ -31,6 +31,15 @@ namespace SelriRex.Tests
         }
 
         [Fact]
+        public void LogCriaAPastaDoDia()
+        {
+            string dia = Path.Combine(estacao.Exe, "Logs", estacao.Hoje);
+            Directory.Delete(dia, true);
+            new Log().Write("primeira linha do dia");
+            Assert.Contains("primeira linha do dia", File.ReadAllText(Path.Combine(dia, "SelriRex.log")));
+        }
+
+        [Fact]
         public void SatRepeteASessaoQueTerminouEmErro()
         {
             Log log = new Log();

@@ -23,8 +23,8 @@ namespace SelriRex
             bool createdNew;
             
             Process proc = Process.GetCurrentProcess();
-            // The named mutex allows a single instance per session; the reference is kept until
-            // Main returns, which keeps the mutex held while the form runs.
+            // The named mutex allows a single instance per session; GC.KeepAlive at the end keeps
+            // the reference until Main returns, which keeps the mutex held while the form runs.
             Mutex mutex = new Mutex(true, "SelriRex", out createdNew);
 
             if (!createdNew)
@@ -57,6 +57,7 @@ namespace SelriRex
                     MessageBox.Show(ex.ToString(), "Unexpected exception");
                 }
             }
+            GC.KeepAlive(mutex);
         }
     }
 }

@@ -25,6 +25,10 @@ namespace SelriRex
         private Log logger = new Log();
         private MfeXml mfeXml = new MfeXml();
         private Button btnIntegrador = null;
+        /// <summary>
+        /// Held by the VFP-e tick that is running, so a tick that fires meanwhile does nothing.
+        /// </summary>
+        private static readonly object tickEmCurso = new object();
 
         /// <summary>
         /// Static, so all instances share these timers; starting again replaces the field without
@@ -63,12 +67,12 @@ namespace SelriRex
                 Process[] runningCalvetoTemp = Process.GetProcessesByName("Integrador");
                 if (runningCalvetoTemp.Length != 0)
                 {
-                    // Runs on a timer thread, not the UI thread.
-                    btnIntegrador.Enabled = false;
+                    // Runs on a timer thread, so the button is set on the UI thread.
+                    btnIntegrador.Invoke((MethodInvoker)(() => btnIntegrador.Enabled = false));
                 }
                 else
                 {
-                    btnIntegrador.Enabled = true;
+                    btnIntegrador.Invoke((MethodInvoker)(() => btnIntegrador.Enabled = true));
                 }
 
                 using (WebClient wc = new WebClient())
@@ -136,8 +140,8 @@ namespace SelriRex
         public void StartInterval()
         {
             logger.Write("VFP-e inicializado");
-            // Polls every 4 seconds; AutoReset lets a tick start while the previous one is still
-            // running if a request takes longer.
+            // Polls every 4 seconds; a tick that fires while the previous one is still running
+            // returns at once.
             vfpeTimer = new System.Timers.Timer(4000);
             vfpeTimer.AutoReset = true;
             vfpeTimer.Elapsed += new System.Timers.ElapsedEventHandler(OnTimedEventVfpe);
@@ -154,6 +158,7 @@ namespace SelriRex
 
         private void OnTimedEventVfpe(Object source, ElapsedEventArgs e)
         {
+            if (!Monitor.TryEnter(tickEmCurso)) return;
             try
             {
                if (Inicio.globalMfeDebug)
@@ -199,9 +204,10 @@ namespace SelriRex
                                 string strXmlRowId = wrowid.DownloadString(urlrowid);
 
                                 // The row reply must contain at least three pipe-separated items
-                                // (XML, identifier, status); fewer throw and end the tick without
-                                // scanning responses.
+                                // (XML, identifier, status); a shorter one, as for an empty row id,
+                                // is skipped.
                                 string[] identRowIdExplode = strXmlRowId.Split('|');
+                                if (identRowIdExplode.Length < 3) continue;
                                 string strXmlTratado = identRowIdExplode[0];
                                 string ident = identRowIdExplode[1];
                                 string identStatus = identRowIdExplode[2];
@@ -327,6 +333,10 @@ namespace SelriRex
                 // Catches failures outside the per-file loop, including the server request and a
                 // missing response folder.
                 logger.Write("Erro ao se conectar com o URL APLWEB - VFP-e");
+            }
+            finally
+            {
+                Monitor.Exit(tickEmCurso);
             }
         }
     }

@@ -688,7 +688,7 @@ namespace SelriRex {
 		private void StartStopIntervalControl(object sender, EventArgs e) {
 			try {
 				string title = "Aviso";
-				if (!Directory.Exists(globalDiretorio)) {
+				if (!isStarted && !Directory.Exists(globalDiretorio)) {
 					string message = "O diretório de leitura não existe";
 					MessageBox.Show(message, title);
 					return;
@@ -722,8 +722,8 @@ namespace SelriRex {
 					return;
 				}
 
-				// This flips the running state. Every check above also runs before a stop, so
-				// stopping requires the saved settings to still pass validation.
+				// This flips the running state. The checks above also run before a stop, all but the
+				// read folder's, so a folder that went away does not keep the timer running.
 				if (isStarted) {
 					isStarted = false;
 				}
@@ -816,19 +816,18 @@ namespace SelriRex {
 
 						string caminhoDestino = globalDiretorioDestino + "\\" + machineName + "-" + Path.GetFileName(arquivo);
 
+						// Success is logged only after the move; a failed move is logged as an error and
+						// the file stays in the read folder.
 						try {
-							try {
-								File.Move(caminhoLeitura, caminhoDestino);
-							}
-							catch (Exception exc) {
-								Console.WriteLine(exc.ToString());
-							}
-						}
-						finally {
+							File.Move(caminhoLeitura, caminhoDestino);
 							string message = "Arquivo " +
 								Path.GetFileName(arquivo) + " enviado para " +
 								globalDiretorioDestino + " com sucesso";
 							logger.Write(message);
+						}
+						catch (Exception exc) {
+							Console.WriteLine(exc.ToString());
+							logger.Write("ERRO ao enviar arquivo " + Path.GetFileName(arquivo) + " para " + globalDiretorioDestino + ": " + exc.Message);
 						}
 					}
 					else {
@@ -848,38 +847,40 @@ namespace SelriRex {
 								File.Move(caminhoLeitura, caminhoDestino);
 							}
 
+							// The contents are read from the archived copy after the move. If
+							// reading or printing fails, the file goes back to the read folder, to
+							// be printed on a later tick. Locals, so an overlapping tick cannot
+							// swap one file's contents for another's.
+							string documentContents, stringToPrint;
 							try {
-								try {
-									// The contents are read from the archived copy after the move.
-									// If reading or printing fails, the file has already left the
-									// read folder, so it is not picked up again on the next tick.
-									using (FileStream fs = new FileStream(caminhoDestino, FileMode.Open)) {
-										using (StreamReader sr = new StreamReader(fs)) {
-											documentContents = sr.ReadToEnd();
-										}
-									}
-
-									stringToPrint = documentContents;
-									// The whole file text goes to the printer as one raw job,
-									// without page formatting.
-									RawPrinterHelper.SendStringToPrinter(globalImpressora, stringToPrint);
-
-									// The drawer string is sent only when Gaveta is exactly "Sim".
-									// It is a separate raw job that follows the document.
-									if (globalGaveta == "Sim") {
-										string m = "\x1Bp" + "\0" + "\n" + "d";
-										RawPrinterHelper.SendStringToPrinter(globalImpressora, m);
+								using (FileStream fs = new FileStream(caminhoDestino, FileMode.Open)) {
+									using (StreamReader sr = new StreamReader(fs)) {
+										documentContents = sr.ReadToEnd();
 									}
 								}
-								catch (Exception exc) {
-									Console.WriteLine(exc.ToString());
+
+								stringToPrint = documentContents;
+								// The whole file text goes to the printer as one raw job,
+								// without page formatting.
+								if (!RawPrinterHelper.SendStringToPrinter(globalImpressora, stringToPrint)) {
+									throw new IOException("a impressora não aceitou o trabalho");
 								}
-							}
-							finally {
+
+								// The drawer string is sent only when Gaveta is exactly "Sim".
+								// It is a separate raw job that follows the document.
+								if (globalGaveta == "Sim") {
+									string m = "\x1Bp" + "\0" + "\n" + "d";
+									RawPrinterHelper.SendStringToPrinter(globalImpressora, m);
+								}
 								string message = "Arquivo " +
 									Path.GetFileName(arquivo) + " enviado para " +
 									globalImpressora + " com sucesso";
 								logger.Write(message);
+							}
+							catch (Exception exc) {
+								Console.WriteLine(exc.ToString());
+								logger.Write("ERRO ao enviar arquivo " + Path.GetFileName(arquivo) + " para " + globalImpressora + ": " + exc.Message);
+								File.Move(caminhoDestino, caminhoLeitura);
 							}
 						}
 						catch (Exception exc) {

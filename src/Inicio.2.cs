@@ -400,7 +400,14 @@ namespace SelriRex
 
         private void mfeIntegradorIniciar_Click(object sender, EventArgs e)
         {
-            Process.Start(globalMfeCaminhoIntegradorExe);
+            try
+            {
+                Process.Start(globalMfeCaminhoIntegradorExe);
+            }
+            catch (Exception exp)
+            {
+                MessageBox.Show(exp.Message, "Aviso");
+            }
         }
 
         private void satSaveButton_Click(object sender, EventArgs e)
@@ -479,7 +486,7 @@ namespace SelriRex
             string softwareUrl = "";
             Version appversion = null;
             string about = "";
-            string url = "http://updates.example/update.xml";
+            string url = "https://updates.example/update.xml";
 
             XmlTextReader reader = null;
             try
@@ -520,8 +527,9 @@ namespace SelriRex
             }
             catch (Exception exp)
             {
+                // The update check is optional: a failure ends the check, not the program.
                 MessageBox.Show(exp.Message);
-                Environment.Exit(1);
+                return;
             }
             finally
             {
@@ -538,7 +546,7 @@ namespace SelriRex
                     {
                         Uri downloadUri;
                         if (Uri.TryCreate(softwareUrl, UriKind.Absolute, out downloadUri)
-                            && (downloadUri.Scheme == Uri.UriSchemeHttp || downloadUri.Scheme == Uri.UriSchemeHttps))
+                            && downloadUri.Scheme == Uri.UriSchemeHttps)
                         {
                             Process.Start(downloadUri.AbsoluteUri);
                         }

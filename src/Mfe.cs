@@ -88,13 +88,13 @@ namespace SelriRex
             [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPStr)]string pcDadosCanc
             );
 
+        private static Random rnd = new Random();
         /// <summary>
-        /// A new Random per call is seeded from the clock, so two calls close together can give the
-        /// same session number. The range is 100000 to 999998.
+        /// One Random for all calls, so two calls close together do not share a clock seed. The
+        /// range is 100000 to 999998.
         /// </summary>
         public string geraNumSessao() {
-            Random rnd = new Random();
-            return (rnd.Next(100000, 999999).ToString());
+            lock (rnd) return (rnd.Next(100000, 999999).ToString());
         }
 
         /// <summary>
@@ -289,8 +289,8 @@ namespace SelriRex
                     // the user.
                     if (parts[2] == "Transferencia completa")
                     {
-                        // parts[5] holds the log as Base64. The decode uses ASCII, so bytes above
-                        // 127 become '?'.
+                        // parts[5] holds the log as Base64. Decoded and written as Latin-1, so each
+                        // byte is kept as it was.
                         string dados = base64Decode(parts[5]);
                         string localFolder = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "\\MFE\\logs";
                         if (!Directory.Exists(localFolder)) Directory.CreateDirectory(localFolder);
@@ -300,7 +300,7 @@ namespace SelriRex
                         // is local while the epoch seconds are UTC, e.g. 20240101-1704067200.log.
                         string currentDate = System.DateTime.Now.ToString("yyyyMMdd", System.Globalization.CultureInfo.GetCultureInfo("en-US"));
                         string novoNomeArquivo = currentDate + "-" + currentEpochTime + ".log";
-                        System.IO.File.WriteAllText(localFolder + "\\" + novoNomeArquivo, dados);
+                        System.IO.File.WriteAllText(localFolder + "\\" + novoNomeArquivo, dados, Encoding.GetEncoding("ISO-8859-1"));
                         System.Windows.Forms.MessageBox.Show("Arquivo gerado na pasta MFE/logs", "Retorno");
 
                     }
@@ -545,7 +545,7 @@ namespace SelriRex
             string dado;
             // Throws FormatException on input that is not valid Base64.
             byte[] buffer1 = Convert.FromBase64String(base64Encoded);
-            dado = Encoding.ASCII.GetString(buffer1);
+            dado = Encoding.GetEncoding("ISO-8859-1").GetString(buffer1);
             return dado;
         }
 

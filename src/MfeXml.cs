@@ -500,9 +500,8 @@ namespace SelriRex
             {
                 cupom = array[6]; // arquivo a ser decodificado Base64
 
-                // Length above 7 still needs twelve fields, since index 11 is read; a return with
-                // eight to eleven fields throws here.
-                if (array.Length > 7)
+                // Fields 7 to 11 are read together, only when all twelve fields are there.
+                if (array.Length > 11)
                 {
                     valorTotal = array[7];
                     mensagemSEFAZ = array[8];
@@ -516,9 +515,8 @@ namespace SelriRex
            
             if (status == "06099")// erro desconhecido
             {
-                // lastFacture is still the previous invoice at this point, because this path never
-                // sets it.
-                string message = "Erro desconhecido ao emitir cupom. Fatura: " + lastFacture + ". Uma nova tentativa será realizada.";
+                // Names this invoice; lastFacture still holds the previous one here.
+                string message = "Erro desconhecido ao emitir cupom. Fatura: " + filename + ". Uma nova tentativa será realizada.";
                 logger.Write(message);
 
                 return false;
@@ -798,9 +796,9 @@ namespace SelriRex
             
                     if (cancelada)
                     {
-                        // The message is added to the URL unescaped, so spaces, '&' or '#' in it
-                        // change what the back office receives.
-                        urlstatus = urlstatus + "&cancelar=S&message=" + message + "";
+                        // The message is escaped, so spaces, '&' or '#' in it reach the back office as
+                        // they are.
+                        urlstatus = urlstatus + "&cancelar=S&message=" + Uri.EscapeDataString(message) + "";
                     }
 
                     using (WebClient client = new WebClient())

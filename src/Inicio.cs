@@ -52,9 +52,6 @@ namespace SelriRex {
 		string EXE = Assembly.GetExecutingAssembly().GetName().Name;
 		string PATH_EXE = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
 		string PATH_LOGS = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + @"\Logs";
-		string documentContents;
-
-		string stringToPrint;
 		IniFile iniFile = null;
 		private Log logger = new Log();
 		private Auxiliares aux = new Auxiliares();

@@ -806,7 +806,7 @@ namespace SelriRex
             this.mfeAtivarSAT.Text = "Ativar SAT";
             this.mfeAtivarSAT.UseVisualStyleBackColor = true;
             this.mfeAtivarSAT.Visible = false;
-            this.mfeAtivarSAT.Click += new System.EventHandler(this.mfeAtivarSAt_Click);
+            this.mfeAtivarSAT.Click += new System.EventHandler(this.mfeAtivarSAT_Click);
 
             this.mfeExtrairLogs.Font = new Font("Verdana", 9F, FontStyle.Regular, GraphicsUnit.Point, ((byte)(0)));
             this.mfeExtrairLogs.Location = new Point(216, 38);
@@ -1065,7 +1065,7 @@ namespace SelriRex
             this.mfeImprimeQrcode.Name = "mfeImprimeQrcode";
             this.mfeImprimeQrcode.Size = new Size(684, 26);
             this.mfeImprimeQrcode.TabIndex = 18;
-            this.mfeImprimeQrcode.SelectedIndexChanged += new System.EventHandler(this.comboBox1_SelectedIndexChanged);
+            this.mfeImprimeQrcode.SelectedIndexChanged += new System.EventHandler(this.mfeImprimeQrcode_SelectedIndexChanged);
 
             this.label30.Anchor = AnchorStyles.Right;
             this.label30.AutoSize = true;
@@ -1707,7 +1707,7 @@ namespace SelriRex
             this.satVersaoDll.Name = "satVersaoDll";
             this.satVersaoDll.Size = new Size(206, 26);
             this.satVersaoDll.TabIndex = 20;
-            this.satVersaoDll.SelectedIndexChanged += new System.EventHandler(this.comboBox2_SelectedIndexChanged);
+            this.satVersaoDll.SelectedIndexChanged += new System.EventHandler(this.satVersaoDll_SelectedIndexChanged);
 
             this.tabPage6.Controls.Add(this.tableLayoutPanel16);
             this.tabPage6.Location = new Point(4, 41);
@@ -2026,8 +2026,8 @@ namespace SelriRex
             this.StartPosition = FormStartPosition.CenterScreen;
             this.Text = "SelriRex";
             this.FormClosed += new FormClosedEventHandler(this.Inicio_FormClosed);
-            this.Load += new System.EventHandler(this.Form1_Load);
-            this.Resize += new System.EventHandler(this.Form1_Resize);
+            this.Load += new System.EventHandler(this.Inicio_Load);
+            this.Resize += new System.EventHandler(this.Inicio_Resize);
             this.menuStrip1.ResumeLayout(false);
             this.menuStrip1.PerformLayout();
             ((ISupportInitialize)(this.pictureBox1)).EndInit();

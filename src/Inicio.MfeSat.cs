@@ -246,7 +246,7 @@ namespace SelriRex
             }
         }
 
-        private void mfeAtivarSAt_Click(object sender, EventArgs e)
+        private void mfeAtivarSAT_Click(object sender, EventArgs e)
         {
             if (globalMfeEnabled)
             {
@@ -462,7 +462,7 @@ namespace SelriRex
             MessageBox.Show(message, titulo);
         }
 
-        private void comboBox2_SelectedIndexChanged(object sender, EventArgs e)
+        private void satVersaoDll_SelectedIndexChanged(object sender, EventArgs e)
         {
 
         }
@@ -476,7 +476,7 @@ namespace SelriRex
             }
         }
 
-        private void comboBox1_SelectedIndexChanged(object sender, EventArgs e)
+        private void mfeImprimeQrcode_SelectedIndexChanged(object sender, EventArgs e)
         {
 
         }

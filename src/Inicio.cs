@@ -234,7 +234,7 @@ namespace SelriRex {
 			logger.Write("SelriRex encerrado");
 		}
 
-		private void Form1_Load(object sender, EventArgs e) {
+		private void Inicio_Load(object sender, EventArgs e) {
 			string methodName = "iniciaSelrirex";
 			// The en-US culture keeps the yyyyMMdd folder name in Gregorian ASCII digits, whatever
 			// the station's locale.
@@ -625,7 +625,7 @@ namespace SelriRex {
 	
 		}
 
-		private void Form1_Resize(object sender, EventArgs e) {
+		private void Inicio_Resize(object sender, EventArgs e) {
 			if (WindowState == FormWindowState.Minimized) {
 				Hide();
 				notifyIcon.Visible = true;
@@ -934,10 +934,6 @@ namespace SelriRex {
 
 		private void tabControl_SelectedIndexChanged(object sender, EventArgs e) {
 			string tabName = tabControl.SelectedTab.Name;
-		}
-
-		private void groupBox1_Enter(object sender, EventArgs e) {
-
 		}
 
 		private void enableMFE_CheckStateChanged(object sender, EventArgs e) {

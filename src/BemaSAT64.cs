@@ -26,7 +26,7 @@ namespace SelriRex
             if (fi1.Length > 0)
             {
 
-                string retorno = System.IO.File.ReadLines(location2 + "\\SelriRex-MFE.log").Last().ToString();
+                string retorno = System.IO.File.ReadLines(location2 + "\\SelriRex-MFE.log").Last();
                 // The last line is split on '-' and read as fields, with the session number at
                 // index 1 and the status at index 2. A line with fewer than three fields throws
                 // here.

@@ -34,9 +34,9 @@ namespace SelriRex
 
             directory = PATH_LOGS + "\\" + pasta;
             // Main log, named after the assembly, for example Logs\20240131\SelriRex.log.
-            _Path = new System.IO.FileInfo(directory + "\\" + EXE + ".log").FullName.ToString();
+            _Path = new System.IO.FileInfo(directory + "\\" + EXE + ".log").FullName;
             // Separate file for session lines, for example Logs\20240131\SelriRex-MFE.log.
-            _PathSession = new System.IO.FileInfo(directory + "\\" + EXE + "-MFE.log").FullName.ToString();
+            _PathSession = new System.IO.FileInfo(directory + "\\" + EXE + "-MFE.log").FullName;
         }
 
        

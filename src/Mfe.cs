@@ -103,10 +103,10 @@ namespace SelriRex
         public static Byte[] CutPage ()
         {
             List<Byte> b = new List<Byte>();
-            b.Add(Convert.ToByte(Convert.ToChar(29)));
+            b.Add(29);
             b.Add(Convert.ToByte('V'));
-            b.Add(Convert.ToByte(66));
-            b.Add(Convert.ToByte(3));
+            b.Add(66);
+            b.Add(3);
             return b.ToArray();
         }
 

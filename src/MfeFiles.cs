@@ -77,7 +77,7 @@ namespace SelriRex
         /// </summary>
         private static void OnChanged(object source, FileSystemEventArgs e)
         {
-            if (e.ChangeType.ToString() == "Created")
+            if (e.ChangeType == WatcherChangeTypes.Created)
             {
                 logger.Write("Arquivo " + e.Name + " consumido", false);
                 // Waits 2 seconds so the writer can finish and release the file before it is
@@ -164,7 +164,7 @@ namespace SelriRex
 
                                         mfeXml.SalvaEntrada(conteudoArquivo, true);
 
-                                        string retorno = mfeClient._CancelarUltimaVenda(Inicio.globalMfeCodigoAtivacao, campoPlacaVeic, Convert.ToString(campoNumeroVenda).Trim());
+                                        string retorno = mfeClient._CancelarUltimaVenda(Inicio.globalMfeCodigoAtivacao, campoPlacaVeic, campoNumeroVenda.Trim());
                                         resposta = retorno;
 
                                         bool retornoArquivoCanc = mfeXml.ProcessaRetornoCanc(retorno, campoNumeroFatura, campoNumeroVenda, campoPlacaVeic);
@@ -329,7 +329,7 @@ namespace SelriRex
         {
             List<byte> list = new List<byte>();
             // Bloco de Corte
-            list.Add(Convert.ToByte(Convert.ToChar(0x1d)));
+            list.Add(0x1d);
             list.Add(Convert.ToByte('V'));
             list.Add(0x42);
             list.Add(0x03);

@@ -115,7 +115,7 @@ namespace SelriRex
         {
             List<byte> list = new List<byte>();
             // Bloco de Corte
-            list.Add(Convert.ToByte(Convert.ToChar(0x1d)));
+            list.Add(0x1d);
             list.Add(Convert.ToByte('V'));
             list.Add(0x42);
             list.Add(0x03);
@@ -347,7 +347,7 @@ namespace SelriRex
                                 mfeTimer.Dispose();
                                 mfeTimerState = false;
 
-                                string retorno = mfeClient._CancelarUltimaVenda(Inicio.globalMfeCodigoAtivacao, campoPlacaVeic, Convert.ToString(campoNumeroVenda).Trim());
+                                string retorno = mfeClient._CancelarUltimaVenda(Inicio.globalMfeCodigoAtivacao, campoPlacaVeic, campoNumeroVenda.Trim());
 
                                 bool retornoArquivoCanc = mfeXml.ProcessaRetornoCanc(retorno, campoNumeroFatura, campoNumeroVenda, campoPlacaVeic);
 

@@ -622,7 +622,7 @@ namespace SelriRex
         public static byte[] CutPage()
         {
             List<byte> bytes = new List<byte>();
-            bytes.Add(Convert.ToByte(Convert.ToChar(0x1D)));
+            bytes.Add(0x1D);
             bytes.Add(Convert.ToByte('V'));
             bytes.Add(66);
             bytes.Add(3);

@@ -47,17 +47,15 @@ namespace SelriRex
         public MfeXml()
         {
 
-            DateTime myDateOne = DateTime.Now;
             // The invariant culture of "en-US" keeps the day folder name in Gregorian digits
             // whatever the machine locale; changing the format string splits a day's files across
             // two folder names.
-            string hoje = myDateOne.ToString("yyyyMMdd", CultureInfo.GetCultureInfo("en-US"));
+            string hoje = DateTime.Now.ToString("yyyyMMdd", CultureInfo.GetCultureInfo("en-US"));
 
-            IniFile ini = null;
             // The login read here only names the aplfiles day folder; the Salva* methods use
             // Inicio.globalMfeContribLogin instead, so both must hold the same value or files land
             // under two different login folders.
-            ini = new IniFile(PATH_EXE + "\\MFE.ini");
+            IniFile ini = new IniFile(PATH_EXE + "\\MFE.ini");
             string globalMfeContribLogin = ini.Read("ContribLogin", "MFE");
 
 
@@ -140,9 +138,7 @@ namespace SelriRex
         {
             try
             {
-                long ms = (long)new DateTimeOffset(DateTime.UtcNow).ToUnixTimeSeconds();
-                DateTime myDateOne = DateTime.Now;
-                string hoje = myDateOne.ToString("yyyyMMdd", CultureInfo.GetCultureInfo("en-US"));
+                string hoje = DateTime.Now.ToString("yyyyMMdd", CultureInfo.GetCultureInfo("en-US"));
 
                 string pathDate = PATH_VFPE_RETORNOS + "\\" + hoje + "\\" + Inicio.globalMfeContribLogin;
                 string pathFile = pathDate + "\\" + name + ".xml";
@@ -177,9 +173,7 @@ namespace SelriRex
             try
             {
                 string[] array = xml.Split('|');
-                long ms = (long)new DateTimeOffset(DateTime.UtcNow).ToUnixTimeSeconds();
-                DateTime myDateOne = DateTime.Now;
-                string hoje = myDateOne.ToString("yyyyMMdd", CultureInfo.GetCultureInfo("en-US"));
+                string hoje = DateTime.Now.ToString("yyyyMMdd", CultureInfo.GetCultureInfo("en-US"));
 
                 string pathDate = PATH_VFPE_ENTRADAS + "\\" + hoje + "\\" + Inicio.globalMfeContribLogin;
                 string pathFile = pathDate + "\\" + array[0] + ".xml";
@@ -214,11 +208,7 @@ namespace SelriRex
             try
             {
                 string[] array = xml.Split('|');
-                long ms = (long)new DateTimeOffset(DateTime.UtcNow).ToUnixTimeSeconds();
-
-
-                DateTime myDateOne = DateTime.Now;
-                string hoje = myDateOne.ToString("yyyyMMdd", CultureInfo.GetCultureInfo("en-US"));
+                string hoje = DateTime.Now.ToString("yyyyMMdd", CultureInfo.GetCultureInfo("en-US"));
 
                 string pathDate = PATH_CANCELADAS + "\\" + hoje + "\\" + Inicio.globalMfeContribLogin;
                 string pathFile = pathDate + "\\" + array[0] + "-canc-cfe.xml";
@@ -246,10 +236,7 @@ namespace SelriRex
             try
             {
                 string[] array = xml.Split('|');
-                long ms = (long)new DateTimeOffset(DateTime.UtcNow).ToUnixTimeSeconds();
-
-                DateTime myDateOne = DateTime.Now;
-                string hoje = myDateOne.ToString("yyyyMMdd", CultureInfo.GetCultureInfo("en-US"));
+                string hoje = DateTime.Now.ToString("yyyyMMdd", CultureInfo.GetCultureInfo("en-US"));
 
                 string pathDate = PATH_ENTRADAS + "\\" + hoje + "\\" + Inicio.globalMfeContribLogin;
                 if(isCancel) { array[0] = array[0] + "-canc"; }
@@ -274,18 +261,13 @@ namespace SelriRex
         public void SalvaAprovadaOri(string xml,string name)
         {
             try { 
-                string sempac = xml;
-                
-                XDocument doc = XDocument.Parse(sempac);
+                XDocument doc = XDocument.Parse(xml);
                 
                 // First() throws when there is no CFe/infCFe element or no Id attribute; the catch
                 // then shows a dialog and nothing is written to aprovadas_ori.
                 string Id = doc.Descendants("CFe").Descendants("infCFe").Attributes("Id").First().Value;
 
-                long ms = (long)new DateTimeOffset(DateTime.UtcNow).ToUnixTimeSeconds();
-
-                DateTime myDateOne = DateTime.Now;
-                string hoje = myDateOne.ToString("yyyyMMdd", CultureInfo.GetCultureInfo("en-US"));
+                string hoje = DateTime.Now.ToString("yyyyMMdd", CultureInfo.GetCultureInfo("en-US"));
 
                 string pathDate = PATH_APROVADAS_ORI + "\\" + hoje + "\\" + Inicio.globalMfeContribLogin;
                 string file = name + "-" + Id + ".xml";
@@ -322,10 +304,7 @@ namespace SelriRex
                 // fim ====================================================
                 // -----------------------------------------------------------------------------------
 
-                long ms = (long)new DateTimeOffset(DateTime.UtcNow).ToUnixTimeSeconds();
-
-                DateTime myDateOne = DateTime.Now;
-                string hoje = myDateOne.ToString("yyyyMMdd", CultureInfo.GetCultureInfo("en-US"));
+                string hoje = DateTime.Now.ToString("yyyyMMdd", CultureInfo.GetCultureInfo("en-US"));
 
                 string pathDate = PATH_APROVADAS + "\\" + hoje + "\\" + Inicio.globalMfeContribLogin;
                 string file = array[0] + "-cfe.xml";
@@ -346,10 +325,7 @@ namespace SelriRex
             try
             {
                 string[] array = xml.Split('|');
-                long ms = (long)new DateTimeOffset(DateTime.UtcNow).ToUnixTimeSeconds();
-
-                DateTime myDateOne = DateTime.Now;
-                string hoje = myDateOne.ToString("yyyyMMdd", CultureInfo.GetCultureInfo("en-US"));
+                string hoje = DateTime.Now.ToString("yyyyMMdd", CultureInfo.GetCultureInfo("en-US"));
 
                 string pathDate = PATH_REJEITADAS + "\\" + hoje + "\\" + Inicio.globalMfeContribLogin;
                 string file = array[0] + "-cfe.xml";
@@ -374,18 +350,9 @@ namespace SelriRex
         public bool ProcessaRetornoCanc(string retorno, string filename, string origXml, string chave = "")
         {
             string cupom = "",
-            chave_canc = "",
-            codret = "",
-            message = "",
-            cnpj = "",
-            nserieSat = "",
-            nserieEcf = "",
-            numeroSessaoSat = "",
-            chaveConsulta = "";
-            
+            chave_canc = "";
 
             string[] array = retorno.Split('|');
-            string dados = "";
             string terminal = array[0];
             string status = array[1];
             string subStatus = array[2];
@@ -407,8 +374,7 @@ namespace SelriRex
                 SalvaCancelada(authorize);
 
                 // pegar caminho do pdf
-                DateTime myDateOne = DateTime.Now;
-                string hoje = myDateOne.ToString("yyyyMMdd", CultureInfo.GetCultureInfo("en-US"));
+                string hoje = DateTime.Now.ToString("yyyyMMdd", CultureInfo.GetCultureInfo("en-US"));
                 lastFacture = filename;
                 // The back office reply is saved under the same day and login folder as the
                 // cancelled xml, with the invoice name plus ".pdf".
@@ -436,8 +402,7 @@ namespace SelriRex
                         System.Threading.Thread.Sleep(1000);
                         // The cancel key is not passed on here, so the print URL built there
                         // carries an empty chave_canc.
-                        var completed = DownloadPdfCompleted(responsebytes, lastFacture, true, lastMessage);
-                        return completed;
+                        return DownloadPdfCompleted(responsebytes, lastFacture, true, lastMessage);
                     }
                     catch (Exception cn)
                     {
@@ -454,8 +419,7 @@ namespace SelriRex
                 // to return true without any status call.
                 if (subStatus == "0000")
                 {
-                    var completed = DownloadPdfCompleted(null, lastFacture, true, lastMessage, "", true);
-                    return completed;
+                    return DownloadPdfCompleted(null, lastFacture, true, lastMessage, "", true);
                 }
             }
             else if (status == "07007")//erro
@@ -465,13 +429,11 @@ namespace SelriRex
                 // status call in the finally block is still made.
                 if (subStatus == "1218")// Dados de venda estao incorretos. Verifique se o valor informado da venda nao esta zerado
                 {
-                    var completed = DownloadPdfCompleted(null, lastFacture, true, lastMessage, "", true);
-                    return completed;
+                    return DownloadPdfCompleted(null, lastFacture, true, lastMessage, "", true);
                 }
                 else if (subStatus == "1210" || subStatus == "1412")
                 {
-                    var completed = DownloadPdfCompleted(null, lastFacture, true, lastMessage, "", true);
-                    return completed;
+                    return DownloadPdfCompleted(null, lastFacture, true, lastMessage, "", true);
                 }
             }
 
@@ -488,7 +450,6 @@ namespace SelriRex
         {
             string cupom = "", chave = "", numeroSessaoSat = "", chaveConsulta = "", valorTotal = "", mensagemSEFAZ = "";
             string[] array = retorno.Split('|');
-            string dados = "";
             string terminal = array[0];
             string status = array[1];
             string subStatus = array[2];
@@ -530,14 +491,11 @@ namespace SelriRex
                 SalvaAprovada(authorize);
 
                 // pegar caminho do pdf
-                DateTime myDateOne = DateTime.Now;
-                string hoje = myDateOne.ToString("yyyyMMdd", CultureInfo.GetCultureInfo("en-US"));
+                string hoje = DateTime.Now.ToString("yyyyMMdd", CultureInfo.GetCultureInfo("en-US"));
                 lastFacture = filename;
                 lastFileUri = PATH_APROVADAS + "\\" + hoje + "\\" + Inicio.globalMfeContribLogin + "\\" + filename + ".pdf";
 
-                // The ?? binds to the whole concatenation, which is never null, so it never takes
-                // effect.
-                string message = "Cupom emitido com sucesso. Fatura: " + lastFacture ?? "";
+                string message = "Cupom emitido com sucesso. Fatura: " + lastFacture;
                 logger.Write(message);
                 
                 string urlimpnfce = Inicio.globalMfeContribUrl + "/cfe/printcfe.php";
@@ -558,8 +516,7 @@ namespace SelriRex
                         try
                         {
                             File.WriteAllBytes(lastFileUri, responsebytes);
-                            var completed = DownloadPdfCompleted(responsebytes, lastFacture, false);
-                            return completed;
+                            return DownloadPdfCompleted(responsebytes, lastFacture, false);
                         }
                         catch (Exception cn)
                         {
@@ -578,8 +535,8 @@ namespace SelriRex
             {
                 // For a rejection the request xml the caller sent is saved, since the return holds
                 // no receipt.
-                string authorize2 = filename + "|" + origXml;
-                SalvaRejeitada(authorize2);
+                string authorize = filename + "|" + origXml;
+                SalvaRejeitada(authorize);
                 lastFacture = filename;
 
                 try
@@ -599,8 +556,8 @@ namespace SelriRex
                     {
                         byte[] responsebytes = client.UploadValues(urlimpnfce, "POST", formData);
 
-                        string message2 = "Cupom rejeitado. Fatura: " + lastFacture ?? "";
-                        logger.Write(message2);
+                        string message = "Cupom rejeitado. Fatura: " + lastFacture;
+                        logger.Write(message);
 
                     }
                 }
@@ -714,11 +671,11 @@ namespace SelriRex
                             // logged.
                             string[] item = cliente.Split('@');
                             string cancelado = item[0].Trim();
-                            string cmd1 = item[1].Trim();
-                            string qrcode2 = item[2].Trim();
+                            string cmd = item[1].Trim();
+                            string qrcode = item[2].Trim();
                             string text = item[7].Trim();
-                            string barcode1 = item[5];
-                            string texto_barcode21 = item[6];
+                            string barcode = item[5];
+                            string texto_barcode2 = item[6];
 
                             // The order header, QR of the cancellation, printer text, barcodes and
                             // final QR is kept across four print jobs, each followed by a pause so
@@ -727,42 +684,42 @@ namespace SelriRex
                             
                             System.Threading.Thread.Sleep(1000); // Avanço de página wait elgin i7 windows 10
                             
-                            var elgin2 = new EscPosElgin(64);
+                            var elgin = new EscPosElgin(64);
                             byte[] arrbytes = new byte[0];
-                            arrbytes = PrintExtensions.AddBytes(arrbytes, elgin2.Lf());
-                            arrbytes = PrintExtensions.AddBytes(arrbytes, elgin2.QrCode.Print(qrcode2, Enums.QrCodeSize.Three));
-                            arrbytes = PrintExtensions.AddBytes(arrbytes, elgin2.Lf());
+                            arrbytes = PrintExtensions.AddBytes(arrbytes, elgin.Lf());
+                            arrbytes = PrintExtensions.AddBytes(arrbytes, elgin.QrCode.Print(qrcode, Enums.QrCodeSize.Three));
+                            arrbytes = PrintExtensions.AddBytes(arrbytes, elgin.Lf());
 
                             RawPrinterHelper.SendBytesToPrinter(Inicio.globalMfeImpressora, arrbytes);
                             System.Threading.Thread.Sleep(500); // Avanço de página wait elgin i7 windows 10
                             
-                            RawPrinterHelper.SendStringToPrinter(Inicio.globalMfeImpressora, cmd1);
+                            RawPrinterHelper.SendStringToPrinter(Inicio.globalMfeImpressora, cmd);
                             System.Threading.Thread.Sleep(1000); // Avanço de página wait elgin i7 windows 10
                             
-                            var elgin3 = new EscPosElgin(64);
+                            var elgin2 = new EscPosElgin(64);
                             byte[] arrbytes2 = new byte[0];
-                            arrbytes2 = PrintExtensions.AddBytes(arrbytes2, elgin3.Lf());
+                            arrbytes2 = PrintExtensions.AddBytes(arrbytes2, elgin2.Lf());
 
-                            if (barcode1 != "" && texto_barcode21 != "")
+                            if (barcode != "" && texto_barcode2 != "")
                             {
-                                arrbytes2 = PrintExtensions.AddBytes(arrbytes2, elgin2.BarCode.Code128(barcode1));
-                                arrbytes2 = PrintExtensions.AddBytes(arrbytes2, elgin2.Lf());
-                                arrbytes2 = PrintExtensions.AddBytes(arrbytes2, elgin2.BarCode.Code128(texto_barcode21));
-                                arrbytes2 = PrintExtensions.AddBytes(arrbytes2, elgin2.Lf());
+                                arrbytes2 = PrintExtensions.AddBytes(arrbytes2, elgin.BarCode.Code128(barcode));
+                                arrbytes2 = PrintExtensions.AddBytes(arrbytes2, elgin.Lf());
+                                arrbytes2 = PrintExtensions.AddBytes(arrbytes2, elgin.BarCode.Code128(texto_barcode2));
+                                arrbytes2 = PrintExtensions.AddBytes(arrbytes2, elgin.Lf());
                             }
 
                             if (Inicio.globalMfeImprimeQrcode == "Sim")
                             {
-                                arrbytes2 = PrintExtensions.AddBytes(arrbytes2, elgin3.Lf());
-                                arrbytes2 = PrintExtensions.AddBytes(arrbytes2, elgin3.QrCode.Print(text, Enums.QrCodeSize.Three));
-                                arrbytes2 = PrintExtensions.AddBytes(arrbytes2, elgin3.Lf());
-                                arrbytes2 = PrintExtensions.AddBytes(arrbytes2, elgin3.Lf()); // leading espaco depois do qrcode
+                                arrbytes2 = PrintExtensions.AddBytes(arrbytes2, elgin2.Lf());
+                                arrbytes2 = PrintExtensions.AddBytes(arrbytes2, elgin2.QrCode.Print(text, Enums.QrCodeSize.Three));
+                                arrbytes2 = PrintExtensions.AddBytes(arrbytes2, elgin2.Lf());
+                                arrbytes2 = PrintExtensions.AddBytes(arrbytes2, elgin2.Lf()); // leading espaco depois do qrcode
                                 arrbytes2 = PrintExtensions.AddBytes(arrbytes2, CutPage());
                             }
                             else
                             {
-                                arrbytes2 = PrintExtensions.AddBytes(arrbytes2, elgin3.Lf()); // leading espaco depois do qrcode
-                                arrbytes2 = PrintExtensions.AddBytes(arrbytes2, elgin3.Lf());
+                                arrbytes2 = PrintExtensions.AddBytes(arrbytes2, elgin2.Lf()); // leading espaco depois do qrcode
+                                arrbytes2 = PrintExtensions.AddBytes(arrbytes2, elgin2.Lf());
                                 arrbytes2 = PrintExtensions.AddBytes(arrbytes2, CutPage());
                             }
                             RawPrinterHelper.SendBytesToPrinter(Inicio.globalMfeImpressora, arrbytes2);
@@ -774,8 +731,7 @@ namespace SelriRex
                 }
                 else
                 {
-                    var m = message;
-                    logger.Write(m);
+                    logger.Write(message);
                 }
                 return true;
             }
@@ -812,14 +768,12 @@ namespace SelriRex
 
                     if (!erro)
                     {
-                        string m2 = "Arquivo " + Path.GetFileName(lastFileUri) + " enviado para " + Inicio.globalMfeImpressora+" com sucesso";
-                        logger.Write(m2);
+                        logger.Write("Arquivo " + Path.GetFileName(lastFileUri) + " enviado para " + Inicio.globalMfeImpressora+" com sucesso");
                     }
                 }
                 catch (Exception)
                 {
-                    string m3 = "ERRO finally";
-                    logger.Write(m3);
+                    logger.Write("ERRO finally");
                 }
 
             }
@@ -835,10 +789,8 @@ namespace SelriRex
         /// </summary>
         public string Base64Decode(string base64Encoded)
         {
-            string returnValueNew;
             byte[] data = Convert.FromBase64String(base64Encoded);
-            returnValueNew = System.Text.Encoding.UTF8.GetString(data);
-            return returnValueNew;
+            return System.Text.Encoding.UTF8.GetString(data);
         }
     }
 }

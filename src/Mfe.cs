@@ -521,18 +521,18 @@ namespace SelriRex
             if (Inicio.globalMfeContribUrl == "") { return; }
             try
             {
-                using (WebClient wc1 = new WebClient())
+                using (WebClient wc = new WebClient())
                 {
                     // The path is appended as is, so a configured URL ending in '/' gives a double
                     // slash.
                     var completeUrl = Inicio.globalMfeContribUrl + "/cfe/signal.php";
-                    var data1 = new System.Collections.Specialized.NameValueCollection();
-                    data1.Add("login", Inicio.globalMfeContribLogin);
-                    data1.Add("variable", "CASHDESK_SATMFE_SELRIREX");
-                    data1.Add("value", state.ToString());
+                    var data = new System.Collections.Specialized.NameValueCollection();
+                    data.Add("login", Inicio.globalMfeContribLogin);
+                    data.Add("variable", "CASHDESK_SATMFE_SELRIREX");
+                    data.Add("value", state.ToString());
                     // UploadValues sends a form-encoded POST. Any network or HTTP error is only
                     // logged, never shown to the user.
-                    var result1 = wc1.UploadValues(completeUrl, data1);
+                    wc.UploadValues(completeUrl, data);
                 }
             }
             catch (Exception ex)
@@ -542,11 +542,9 @@ namespace SelriRex
         }
 
         public string base64Decode(string base64Encoded) {
-            string dado;
             // Throws FormatException on input that is not valid Base64.
-            byte[] buffer1 = Convert.FromBase64String(base64Encoded);
-            dado = Encoding.GetEncoding("ISO-8859-1").GetString(buffer1);
-            return dado;
+            byte[] buffer = Convert.FromBase64String(base64Encoded);
+            return Encoding.GetEncoding("ISO-8859-1").GetString(buffer);
         }
 
         /// <summary>

@@ -54,8 +54,6 @@ namespace SelriRex
         /// </summary>
         private static void Run()
         {
-            // Unused here; only the date string and login build the path.
-            long unixTimeSeconds = new DateTimeOffset(DateTime.UtcNow).ToUnixTimeSeconds();
             string data = DateTime.Now.ToString("yyyyMMdd", CultureInfo.GetCultureInfo("en-US"));
             string caminhoDestino = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + @"\MFE\aplfiles";
             string diretorio = caminhoDestino + "\\" + data + "\\" + Inicio.globalMfeContribLogin;
@@ -167,15 +165,13 @@ namespace SelriRex
                                         string retorno = mfeClient._CancelarUltimaVenda(Inicio.globalMfeCodigoAtivacao, campoPlacaVeic, campoNumeroVenda.Trim());
                                         resposta = retorno;
 
-                                        bool retornoArquivoCanc = mfeXml.ProcessaRetornoCanc(retorno, campoNumeroFatura, campoNumeroVenda, campoPlacaVeic);
+                                        mfeXml.ProcessaRetornoCanc(retorno, campoNumeroFatura, campoNumeroVenda, campoPlacaVeic);
                                     }
                                     else
                                     {
                                         string campoNumeroFatura = campos[0]; // Numero Fatura
                                         string campoPlacaVeic = campos[1]; // Placa Veiculo 
 
-                                        // Unused; only the date string feeds the path.
-                                        long unixTimeSeconds = new DateTimeOffset(DateTime.UtcNow).ToUnixTimeSeconds();
                                         string data = DateTime.Now.ToString("yyyyMMdd", CultureInfo.GetCultureInfo("en-US"));
                                         string caminho = PATH_APROVADAS + @"\" + data + @"\" + Inicio.globalMfeContribLogin + @"\" + campoNumeroFatura + "-cfe.xml";
                                         // If an approved XML for this fatura already exists for
@@ -212,7 +208,7 @@ namespace SelriRex
                                         }
                                         else
                                         {
-                                            bool retornoArquivo = mfeXml.ProcessaRetorno(retorno, campoNumeroFatura, campoPlacaVeic);
+                                            mfeXml.ProcessaRetorno(retorno, campoNumeroFatura, campoPlacaVeic);
                                         }
                                     }
                                 }
@@ -471,8 +467,6 @@ namespace SelriRex
                 }
 
                 string[] fileEntries = Directory.GetFiles(Inicio.globalMfeDiretorioLeitura, "*.calveto");
-
-                long unixTimeSeconds = new DateTimeOffset(DateTime.UtcNow).ToUnixTimeSeconds();
                 string data = DateTime.Now.ToString("yyyyMMdd", CultureInfo.GetCultureInfo("en-US"));
                 var caminhoDestino = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + @"\MFE\aplfiles";
                 // After midnight, or with another login, files go to another folder, watched from now on.

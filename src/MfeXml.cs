@@ -554,7 +554,7 @@ namespace SelriRex
 
                     using (WebClient client = new WebClient())
                     {
-                        byte[] responsebytes = client.UploadValues(urlimpnfce, "POST", formData);
+                        client.UploadValues(urlimpnfce, "POST", formData);
 
                         string message = "Cupom rejeitado. Fatura: " + lastFacture;
                         logger.Write(message);

@@ -64,8 +64,8 @@ namespace SelriRex
 
             try
             {
-                Process[] runningCalvetoTemp = Process.GetProcessesByName("Integrador");
-                if (runningCalvetoTemp.Length != 0)
+                Process[] processosIntegrador = Process.GetProcessesByName("Integrador");
+                if (processosIntegrador.Length != 0)
                 {
                     // Runs on a timer thread, so the button is set on the UI thread.
                     btnIntegrador.Invoke((MethodInvoker)(() => btnIntegrador.Enabled = false));
@@ -83,7 +83,7 @@ namespace SelriRex
                     var value = new NameValueCollection();
                     value.Add("login", Inicio.globalMfeContribLogin);
                     value.Add("variable", "CASHDESK_SATMFE_INTEGRADOR");
-                    if (runningCalvetoTemp.Length != 0)
+                    if (processosIntegrador.Length != 0)
                     {
                         value.Add("value", "1");
                     }
@@ -92,7 +92,7 @@ namespace SelriRex
                         value.Add("value", "0");
                     }
 
-                    byte[] response = wc.UploadValues(url, value);
+                    wc.UploadValues(url, value);
 
                     // The timer is stopped only after a successful upload, so a failed post is
                     // retried every 2 seconds until one succeeds.
@@ -212,9 +212,9 @@ namespace SelriRex
                                 string ident = identRowIdExplode[1];
                                 string identStatus = identRowIdExplode[2];
 
-                                string ConteudoLog = ident + "-" + identStatus + "|" + strXmlTratado;
+                                string conteudoEntrada = ident + "-" + identStatus + "|" + strXmlTratado;
 
-                                mfeXml.SalvaEntradaVfpe(ConteudoLog, true);
+                                mfeXml.SalvaEntradaVfpe(conteudoEntrada, true);
 
                             }
                         }
@@ -224,11 +224,8 @@ namespace SelriRex
                 // Response files are scanned every tick even when the server returned no requests.
                 string[] fileEntriesIntegrador = Directory.GetFiles(Inicio.globalMfeCaminhoIntegradorO, "*.xml");
 
-                int fileCountIntegrador = 0;
                 foreach (string fileName in fileEntriesIntegrador)
                 {
-                    fileCountIntegrador++;
-
                     try
                     {
 
@@ -260,12 +257,12 @@ namespace SelriRex
                                     // file is logged as unreadable and the loop moves on.
                                     value.Add("Identificador", identificador.InnerText);
                                     value.Add("StatusValidadorXml", "");
-                                    byte[] response = wc.UploadValues(urlStatus, value);
-                                    string saveLog = identificador.InnerText + "-VerificarStatusValidador";
+                                    wc.UploadValues(urlStatus, value);
+                                    string nomeRetorno = identificador.InnerText + "-VerificarStatusValidador";
                                     // The file is handed to SalvaRetornoVfpe only after the post
                                     // succeeds, so a failed post leaves it to be tried again on a
                                     // later tick.
-                                    mfeXml.SalvaRetornoVfpe(saveLog, fileName);
+                                    mfeXml.SalvaRetornoVfpe(nomeRetorno, fileName);
                                 }
 
                             }
@@ -280,9 +277,9 @@ namespace SelriRex
                                     value.Add("StatusValidador", "S");
                                     value.Add("StatusValidadorXml", xmlDomResp.OuterXml);
                                     value.Add("Identificador", identificador.InnerText);
-                                    byte[] response = wc.UploadValues(urlStatus, value);
-                                    string saveLog = identificador.InnerText + "-VerificarStatusValidador";
-                                    mfeXml.SalvaRetornoVfpe(saveLog, fileName);
+                                    wc.UploadValues(urlStatus, value);
+                                    string nomeRetorno = identificador.InnerText + "-VerificarStatusValidador";
+                                    mfeXml.SalvaRetornoVfpe(nomeRetorno, fileName);
                                 }
                             }
                         }
@@ -296,9 +293,9 @@ namespace SelriRex
                                 var value = new NameValueCollection();
                                 value.Add("IdPagamento", idAuxiliar.InnerText);
                                 value.Add("Identificador", identificador.InnerText);
-                                byte[] response = wc.UploadValues(urlStatus, value);
-                                string saveLog = identificador.InnerText + "-EnviarPagamento";
-                                mfeXml.SalvaRetornoVfpe(saveLog, fileName);
+                                wc.UploadValues(urlStatus, value);
+                                string nomeRetorno = identificador.InnerText + "-EnviarPagamento";
+                                mfeXml.SalvaRetornoVfpe(nomeRetorno, fileName);
                             }
                         }
 
@@ -311,10 +308,10 @@ namespace SelriRex
                                 var value = new NameValueCollection();
                                 value.Add("Retorno", idRetorno.InnerText);
                                 value.Add("Identificador", identificador.InnerText);
-                                byte[] response = wc.UploadValues(urlStatus, value);
+                                wc.UploadValues(urlStatus, value);
 
-                                string saveLog = identificador.InnerText + "-RespostaFiscal";
-                                mfeXml.SalvaRetornoVfpe(saveLog, fileName);
+                                string nomeRetorno = identificador.InnerText + "-RespostaFiscal";
+                                mfeXml.SalvaRetornoVfpe(nomeRetorno, fileName);
                             }
                         }
 

@@ -19,14 +19,14 @@ namespace SelriRex
         {
             string location = Assembly.GetEntryAssembly().Location;
             // The session log Log writes, Logs\yyyyMMdd\SelriRex-MFE.log beside the executable.
-            string location2 = System.IO.Path.GetDirectoryName(location) + "\\Logs\\" + DateTime.Now.ToString("yyyyMMdd", System.Globalization.CultureInfo.GetCultureInfo("en-US"));
+            string pastaDoDia = System.IO.Path.GetDirectoryName(location) + "\\Logs\\" + DateTime.Now.ToString("yyyyMMdd", System.Globalization.CultureInfo.GetCultureInfo("en-US"));
             // FileInfo.Length throws if the log file does not exist, so this method expects the
             // file to be present, as Log creates it with the first session line.
-            System.IO.FileInfo fi1 = new System.IO.FileInfo(location2 + "\\SelriRex-MFE.log");
+            System.IO.FileInfo fi1 = new System.IO.FileInfo(pastaDoDia + "\\SelriRex-MFE.log");
             if (fi1.Length > 0)
             {
 
-                string retorno = System.IO.File.ReadLines(location2 + "\\SelriRex-MFE.log").Last();
+                string retorno = System.IO.File.ReadLines(pastaDoDia + "\\SelriRex-MFE.log").Last();
                 // The last line is split on '-' and read as fields, with the session number at
                 // index 1 and the status at index 2. A line with fewer than three fields throws
                 // here.

@@ -14,8 +14,6 @@ namespace SelriRex
     {
         private void enableDebugSAT_CheckStateChanged(object sender, EventArgs e)
         {
-            Auxiliares aux = new Auxiliares();
-
             iniFile = new IniFile(PATH_EXE + "\\SAT.ini");
             iniFile.Write("Debug", satDebug.Checked.ToString(), "SAT");
             globalSatDebug = satDebug.Checked;
@@ -300,7 +298,7 @@ namespace SelriRex
 
                     string xml = sw.ToString();
 
-                    mfe._TesteFimAFim(globalMfeCodigoAtivacao, sw.ToString());
+                    mfe._TesteFimAFim(globalMfeCodigoAtivacao, xml);
                 }
             }
 

@@ -848,7 +848,7 @@ namespace SelriRex {
 							// reading or printing fails, the file goes back to the read folder, to
 							// be printed on a later tick. Locals, so an overlapping tick cannot
 							// swap one file's contents for another's.
-							string documentContents, stringToPrint;
+							string documentContents;
 							try {
 								using (FileStream fs = new FileStream(caminhoDestino, FileMode.Open)) {
 									using (StreamReader sr = new StreamReader(fs)) {
@@ -856,18 +856,17 @@ namespace SelriRex {
 									}
 								}
 
-								stringToPrint = documentContents;
 								// The whole file text goes to the printer as one raw job,
 								// without page formatting.
-								if (!RawPrinterHelper.SendStringToPrinter(globalImpressora, stringToPrint)) {
+								if (!RawPrinterHelper.SendStringToPrinter(globalImpressora, documentContents)) {
 									throw new IOException("a impressora não aceitou o trabalho");
 								}
 
 								// The drawer string is sent only when Gaveta is exactly "Sim".
 								// It is a separate raw job that follows the document.
 								if (globalGaveta == "Sim") {
-									string m = "\x1Bp" + "\0" + "\n" + "d";
-									RawPrinterHelper.SendStringToPrinter(globalImpressora, m);
+									string comandoGaveta = "\x1Bp" + "\0" + "\n" + "d";
+									RawPrinterHelper.SendStringToPrinter(globalImpressora, comandoGaveta);
 								}
 								string message = "Arquivo " +
 									Path.GetFileName(arquivo) + " enviado para " +
@@ -910,7 +909,6 @@ namespace SelriRex {
 		}
 
 		private void autoStart_CheckStateChanged(object sender, EventArgs e) {
-			Auxiliares aux = new Auxiliares();
 			iniFile = new IniFile(PATH_EXE + @"\ImpEtiq.ini");
 			// The check box writes to the INI file at once, without waiting for Salvar.
 			iniFile.Write("AutoStart", autoStart.Checked.ToString(), "ImpEtiq");
@@ -937,7 +935,6 @@ namespace SelriRex {
 		}
 
 		private void enableMFE_CheckStateChanged(object sender, EventArgs e) {
-			Auxiliares aux = new Auxiliares();
 			iniFile = new IniFile(PATH_EXE + @"\MFE.ini");
 			iniFile.Write("Enabled", mfeEnabled.Checked.ToString(), "MFE");
 			globalMfeEnabled = mfeEnabled.Checked;
@@ -947,14 +944,12 @@ namespace SelriRex {
 		}
 
 		private void enableDebug_CheckStateChanged(object sender, EventArgs e) {
-			Auxiliares aux = new Auxiliares();
 			iniFile = new IniFile(PATH_EXE + @"\MFE.ini");
 			iniFile.Write("Debug", mfeDebug.Checked.ToString(), "MFE");
 			globalMfeDebug = mfeDebug.Checked;
 		}
 
 		private void enableSAT_CheckStateChanged(object sender, EventArgs e) {
-			Auxiliares aux = new Auxiliares();
 			iniFile = new IniFile(PATH_EXE + @"\SAT.ini");
 			iniFile.Write("Enabled", satEnabled.Checked.ToString(), "SAT");
 			globalSatEnabled = satEnabled.Checked;

@@ -18,8 +18,8 @@ namespace SelriRex
             this.saveFileDialog1 = new SaveFileDialog();
             this.menuStrip1 = new MenuStrip();
             this.arquivoToolStripMenuItem = new ToolStripMenuItem();
+            this.impEtiqToolStripMenuItem = new ToolStripMenuItem();
             this.salvarToolStripMenuItem = new ToolStripMenuItem();
-            this.salvarToolStripMenuItem1 = new ToolStripMenuItem();
             this.frmDiretorio = new TextBox();
             this.label1 = new Label();
             this.label2 = new Label();
@@ -226,20 +226,20 @@ namespace SelriRex
             this.menuStrip1.TabIndex = 0;
             this.menuStrip1.Text = "menuStrip1";
 
-            this.arquivoToolStripMenuItem.DropDownItems.AddRange(new ToolStripItem[] { this.salvarToolStripMenuItem });
+            this.arquivoToolStripMenuItem.DropDownItems.AddRange(new ToolStripItem[] { this.impEtiqToolStripMenuItem });
             this.arquivoToolStripMenuItem.Name = "arquivoToolStripMenuItem";
             this.arquivoToolStripMenuItem.Size = new Size(73, 24);
             this.arquivoToolStripMenuItem.Text = "Arquivo";
 
-            this.salvarToolStripMenuItem.DropDownItems.AddRange(new ToolStripItem[] { this.salvarToolStripMenuItem1 });
-            this.salvarToolStripMenuItem.Name = "salvarToolStripMenuItem";
-            this.salvarToolStripMenuItem.Size = new Size(136, 26);
-            this.salvarToolStripMenuItem.Text = "ImpEtiq";
+            this.impEtiqToolStripMenuItem.DropDownItems.AddRange(new ToolStripItem[] { this.salvarToolStripMenuItem });
+            this.impEtiqToolStripMenuItem.Name = "impEtiqToolStripMenuItem";
+            this.impEtiqToolStripMenuItem.Size = new Size(136, 26);
+            this.impEtiqToolStripMenuItem.Text = "ImpEtiq";
 
-            this.salvarToolStripMenuItem1.Name = "salvarToolStripMenuItem1";
-            this.salvarToolStripMenuItem1.Size = new Size(124, 26);
-            this.salvarToolStripMenuItem1.Text = "Salvar";
-            this.salvarToolStripMenuItem1.Click += new System.EventHandler(this.SalvarClick);
+            this.salvarToolStripMenuItem.Name = "salvarToolStripMenuItem";
+            this.salvarToolStripMenuItem.Size = new Size(124, 26);
+            this.salvarToolStripMenuItem.Text = "Salvar";
+            this.salvarToolStripMenuItem.Click += new System.EventHandler(this.SalvarClick);
 
             this.frmDiretorio.Anchor = AnchorStyles.Left;
             this.frmDiretorio.BackColor = Color.WhiteSmoke;

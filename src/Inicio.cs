@@ -63,7 +63,7 @@ namespace SelriRex {
 		private SaveFileDialog saveFileDialog1;
 		private MenuStrip menuStrip1;
 		private ToolStripMenuItem arquivoToolStripMenuItem;
-		private ToolStripMenuItem salvarToolStripMenuItem;
+		private ToolStripMenuItem impEtiqToolStripMenuItem;
 		private TextBox frmDiretorio;
 		private Label label1;
 		private Label label2;
@@ -149,7 +149,7 @@ namespace SelriRex {
 		private TextBox mfeCaminhoIntegradorO;
 		private Label label17;
 		private FolderBrowserDialog folderBrowserIntegradorO;
-		private ToolStripMenuItem salvarToolStripMenuItem1;
+		private ToolStripMenuItem salvarToolStripMenuItem;
 		private TableLayoutPanel tableLayoutPanel12;
 		private Button mfeIntegradorSearchExe;
 		private TextBox mfeCaminhoIntegradorExe;
@@ -732,7 +732,7 @@ namespace SelriRex {
 				// values cannot change under the timer.
 				if (isStarted) {
 					startButton.Text = "Parar";
-					salvarToolStripMenuItem.Enabled = false;
+					impEtiqToolStripMenuItem.Enabled = false;
 					saveButton.Enabled = false;
 					frmDiretorio.Enabled = false;
 					frmDiretorioDestino.Enabled = false;
@@ -746,7 +746,7 @@ namespace SelriRex {
 				}
 				else {
 					startButton.Text = "Iniciar";
-					salvarToolStripMenuItem.Enabled = true;
+					impEtiqToolStripMenuItem.Enabled = true;
 					saveButton.Enabled = true;
 					frmDiretorio.Enabled = true;
 					frmDiretorioDestino.Enabled = true;
